@@ -1,0 +1,12 @@
+/*
+ * Stand-in for the one member of HarmonyX, the Harmony fork the loader ships, that the plugin
+ * calls and Lib.Harmony lacks.
+ */
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        /// <summary>Removes every patch made under this instance's id.</summary>
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

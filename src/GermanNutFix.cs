@@ -459,9 +459,10 @@ namespace GerNutLoudShotgunFixes
             private static IEnumerable<CodeInstruction> Transpiler(
                 IEnumerable<CodeInstruction> instructions)
             {
-                // The list holds the same CodeInstruction objects as the incoming sequence, so
-                // edits made to its items change those objects.
-                var code = new List<CodeInstruction>(instructions);
+                // The list holds full copies, labels included, of the incoming instructions, so
+                // edits made to its items leave the incoming sequence as it came for the error path.
+                var code = new List<CodeInstruction>(instructions).ConvertAll(
+                    instruction => new CodeInstruction(instruction));
 
                 var vanilla =
                     GetPlayOneShotMethod();

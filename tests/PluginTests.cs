@@ -167,5 +167,122 @@ namespace GerNutLoudShotgunFixes.Tests
             Assert.True(clip == null);
             Assert.Equal(new[] { enemy.alertClip, enemy.alertClip }, Assert.Single(Aim(enemy)).playedClips);
         }
+        [Fact]
+        public void Config_StoredFalseLeavesBothPoolsOutAndAlertsPlayAlone()
+        {
+            WriteConfig(extraScreams: false, originals: false);
+            AddOriginals("AlertedSFX-31.ogg");
+
+            Load();
+
+            Assert.Contains("Original German Nutcracker sounds are disabled.", log.ToString());
+            Assert.Contains("Custom screams are disabled in the configuration.", log.ToString());
+            Assert.Contains("Original: 0, custom: 0, total: 0", log.ToString());
+            Assert.Single(Aim(Enemy()));
+        }
+
+        [Fact]
+        public void Loading_SkipsUndecodableFilesAndLoadsCustomFilesInNameOrderIgnoringCase()
+        {
+            AddBesidePlugin("B.ogg");
+            AddBesidePlugin("a.ogg");
+            AddBesidePlugin("bad.ogg", new byte[] { 1, 2, 3 });
+
+            Load();
+
+            Assert.Contains("Failed to load bad.ogg: ", log.ToString());
+            string[] loaded = log.ToString().Split('\n')
+                .Where(line => line.Contains("Loaded sound: "))
+                .Select(line => line.Substring(line.IndexOf("Loaded sound: ") + 14).Trim())
+                .ToArray();
+            Assert.Equal(new[] { "a.ogg", "B.ogg" }, loaded.Take(2));
+            Assert.DoesNotContain("bad.ogg", loaded);
+        }
+
+        [Fact]
+        public void ScreamChoice_NeverRepeatsTheLastOfSeveralClips()
+        {
+            Load();
+            var enemy = Enemy();
+
+            AudioSource scream = null;
+            for (int aim = 0; aim < 12; aim++)
+            {
+                scream = Aim(enemy)[1];
+                WaitForScreamToEnd();
+            }
+
+            Assert.Equal(12, scream.playedClips.Count);
+            for (int i = 1; i < scream.playedClips.Count; i++)
+                Assert.NotSame(scream.playedClips[i - 1], scream.playedClips[i]);
+        }
+
+        [Fact]
+        public void ScreamChoice_RepeatsASingleClip()
+        {
+            WriteConfig(extraScreams: false, originals: true);
+            AddOriginals("AlertedSFX-31.ogg");
+            Load();
+            var enemy = Enemy();
+
+            AudioSource scream = Aim(enemy)[1];
+            WaitForScreamToEnd();
+            Aim(enemy);
+
+            Assert.Equal(2, scream.playedClips.Count);
+            Assert.Same(scream.playedClips[0], scream.playedClips[1]);
+        }
+
+        [Fact]
+        public void CompanionSource_IsReusedSkippedWhilePlayingAndRebuiltOnceDestroyed()
+        {
+            Load();
+            var enemy = Enemy();
+            AudioSource scream = Aim(enemy)[1];
+
+            AudioSource[] sources = Aim(enemy);
+            Assert.Equal(2, sources.Length);
+            Assert.Equal(2, sources[0].playedClips.Count);
+            Assert.Single(scream.playedClips);
+
+            WaitForScreamToEnd();
+            Assert.Same(scream, Aim(enemy)[1]);
+            Assert.Equal(2, scream.playedClips.Count);
+
+            UnityEngine.Object.Destroy(scream);
+            WaitForScreamToEnd();
+            sources = Aim(enemy);
+            Assert.Equal(2, sources.Length);
+            Assert.NotSame(scream, sources[1]);
+            Assert.Single(sources[1].playedClips);
+        }
+
+        [Fact]
+        public void Transpiler_ReturnsAimGunUnpatchedUnlessItHoldsExactlyOneSoundCall()
+        {
+            Load();
+            MethodInfo transpiler = typeof(GermanNutFix)
+                .GetNestedType("NutcrackerAimGunPatch", BindingFlags.NonPublic)
+                .GetMethod("Transpiler", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo playOneShot =
+                AccessTools.Method(typeof(AudioSource), "PlayOneShot", new[] { typeof(AudioClip) });
+
+            foreach (int calls in new[] { 0, 2 })
+            {
+                var instructions = Enumerable.Range(0, calls)
+                    .Select(_ => new CodeInstruction(OpCodes.Callvirt, playOneShot))
+                    .Append(new CodeInstruction(OpCodes.Ret))
+                    .ToList();
+
+                var result = (IEnumerable<CodeInstruction>)transpiler.Invoke(null, new object[] { instructions });
+
+                Assert.Contains("AimGun patch expected 1 sound call but found " + calls, log.ToString());
+                Assert.All(result.Take(calls), instruction =>
+                {
+                    Assert.Equal(OpCodes.Callvirt, instruction.opcode);
+                    Assert.Same(playOneShot, instruction.operand);
+                });
+            }
+        }
     }
 }

@@ -125,9 +125,8 @@ namespace GerNutLoudShotgunFixes
                  * BepInEx/plugins/GerNutLoudShotgunFixes/scream1.ogg
                  */
                 string pluginFolder = Path.GetDirectoryName(Info.Location);
-                string customFolder = pluginFolder;
 
-                yield return LoadCustomClips(customFolder);
+                yield return LoadCustomClips(pluginFolder);
             }
             else
             {

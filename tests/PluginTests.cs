@@ -167,6 +167,7 @@ namespace GerNutLoudShotgunFixes.Tests
             Assert.True(clip == null);
             Assert.Equal(new[] { enemy.alertClip, enemy.alertClip }, Assert.Single(Aim(enemy)).playedClips);
         }
+
         [Fact]
         public void Config_StoredFalseLeavesBothPoolsOutAndAlertsPlayAlone()
         {
